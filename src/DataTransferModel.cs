@@ -1399,7 +1399,9 @@ namespace AlraLio.DataTransfer
 			newRow["attType"] = attType;
 			newRow["attStatus"] = attStatus;
 			m_WorkingDataSet.Tables["Attributes"].Rows.Add(newRow);
-			m_transfer.DAAttributes.Update(m_WorkingDataSet);
+			// Only the new row is stored: the file's own attribute rows are new rows too, and would be
+			// copied into this database as duplicates.
+			m_transfer.DAAttributes.Update(new DataRow[] { newRow });
 			return (int)newRow["attID"];
 		}
 		#region IDisposable Members
