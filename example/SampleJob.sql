@@ -30,4 +30,4 @@ INSERT INTO MeasuredPatches (mpchZoID, mpchpchID, mpchcodID) VALUES (1, 1, 1), (
 INSERT INTO ZoneAverages (zazoID, zacoID, zaDensity, zaDotGain) VALUES (1, 1, 1.7, 15), (2, 3, 1.45, 14.2), (3, 3, 1.4375, 13.8),
 	(4, 4, 0.72, NULL);
 INSERT INTO Attributes (attType, attStatus) VALUES (0, 1), (1, 1), (0, 2);
-INSERT INTO TarTols (ttcoID, ttattID, ttTolerance) VALUES (1, 1, 0.15), (3, 1, 0.1), (3, 2, 3), (4, 3, 0.2);
+INSERT INTO TarTols (ttcoID, ttattID, ttTolerance) VALUES (1, 1, 0.15), (3, 1, 0.1), (3, 2, 3), (4, 1, 0.2);
