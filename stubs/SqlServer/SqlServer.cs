@@ -159,6 +159,7 @@ namespace SqlServerStandIn
 		public Session(TcpClient client, string connectString)
 		{
 			m_client = client;
+			m_client.NoDelay = true;
 			m_stream = client.GetStream();
 			m_db = new SqliteConnection(connectString);
 			m_out = new BinaryWriter(m_reply);
