@@ -88,9 +88,9 @@ namespace SqlServerStandIn
 					thread.Start();
 				}
 			}
-			catch (SocketException)
+			catch (Exception)
 			{
-				// stopped
+				// stopped, also when Dispose comes before the next accept
 			}
 		}
 
@@ -203,8 +203,9 @@ namespace SqlServerStandIn
 					Send();
 				}
 			}
-			catch (IOException)
+			catch (Exception)
 			{
+				// the client went away, or sent what this stand-in does not read: drop the connection
 			}
 			finally
 			{
