@@ -304,13 +304,13 @@ namespace SqlServerStandIn
 				m_pos++;
 				parameters.Add(new KeyValuePair<string, object>(name, ReadValue()));
 			}
-			if (!executeSql || parameters.Count < 1)
+			if (!executeSql || parameters.Count < 2)
 			{
 				Error("Only sp_executesql is supported.");
 				Done(0xFE, 0x02, 0, 0);
 				return;
 			}
-			Execute((string)parameters[0].Value, parameters.GetRange(Math.Min(2, parameters.Count), Math.Max(0, parameters.Count - 2)), true);
+			Execute((string)parameters[0].Value, parameters.GetRange(2, parameters.Count - 2), true);
 		}
 
 		/// <summary>
@@ -458,7 +458,7 @@ namespace SqlServerStandIn
 							}
 							else
 							{
-								string verb = statements[i].Split(' ')[0].ToUpperInvariant();
+								string verb = statements[i].Split()[0].ToUpperInvariant();
 								ushort counted = (ushort)(verb == "INSERT" ? 0xC3 : verb == "UPDATE" ? 0xC5 : verb == "DELETE" ? 0xC4 : 0);
 								Done(doneToken, (ushort)(counted == 0 ? more : more | 0x10), counted, reader.RecordsAffected);
 							}
