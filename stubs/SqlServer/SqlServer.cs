@@ -155,6 +155,7 @@ namespace SqlServerStandIn
 		private byte[] m_in;
 		private int m_pos;
 		private long m_transactionID;
+		private Dictionary<string, byte[]> m_decimalTypes = new Dictionary<string, byte[]>();
 
 		public Session(TcpClient client, string connectString)
 		{
@@ -540,15 +541,21 @@ namespace SqlServerStandIn
 					return new byte[] { 0x6D, 8 };
 				case "decimal":
 				case "numeric":
-					// SQLite reports the type without its precision and scale; the table's schema has them.
-					using (SqliteCommand command = new SqliteCommand(
-						"SELECT p.type FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.name = @column", m_db))
+					// SQLite reports the type without its precision and scale; the table's schema has them,
+					// read once a column.
+					byte[] decimalType;
+					if (!m_decimalTypes.TryGetValue(column, out decimalType))
 					{
-						command.Parameters.AddWithValue("@column", column);
-						Match match = s_precision.Match(Convert.ToString(command.ExecuteScalar()));
-						return new byte[] { 0x6A, 17, match.Success ? byte.Parse(match.Groups[1].Value) : (byte)18,
-							match.Success ? byte.Parse(match.Groups[2].Value) : (byte)0 };
+						using (SqliteCommand command = new SqliteCommand(
+							"SELECT p.type FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.name = @column", m_db))
+						{
+							command.Parameters.AddWithValue("@column", column);
+							Match match = s_precision.Match(Convert.ToString(command.ExecuteScalar()));
+							m_decimalTypes[column] = decimalType = new byte[] { 0x6A, 17, match.Success ? byte.Parse(match.Groups[1].Value) : (byte)18,
+								match.Success ? byte.Parse(match.Groups[2].Value) : (byte)0 };
+						}
 					}
+					return decimalType;
 				default:
 					return new byte[] { 0xE7, 0xFF, 0xFF, s_collation[0], s_collation[1], s_collation[2], s_collation[3], s_collation[4] };
 			}
