@@ -139,6 +139,11 @@ namespace AlraLio.DataTransfer
 						int newJobKey = ImportJobTable();
 					
 						OnProgressChange(i += 4, ResourceBundleDataTransfer.Instance.GetString("Jobs"));
+						// The file's job note keys turn negative first, so no new key meets an old one.
+						foreach (DataRow row in ds.Tables["JobNotes"].Rows)
+						{
+							row["jnID"] = -(int)row["jnID"];
+						}
 						tc.DaJobNotes.Update(ds);
 
 						OnProgressChange(i += 4, ResourceBundleDataTransfer.Instance.GetString("Job Notes"));
@@ -477,9 +482,9 @@ namespace AlraLio.DataTransfer
 						hasValue = true;
 						value = (double)row["zaActual"];
 
-						// resolution of the table field
+						// resolution of the table field: a larger value skips this row alone
 						if (value > 99999.9999)
-							break;
+							continue;
 					}
 
 					DataRow mergedRow;

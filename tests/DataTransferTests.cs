@@ -81,10 +81,12 @@ namespace AlraLio.DataTransfer.Tests
 		{
 			string source = StartDatabase(true);
 			string target = StartDatabase(false);
+			// the first job note stored gets key 3, the old key of the second
+			Query(target, "INSERT INTO Jobs (jbName) VALUES ('Other Job'); INSERT INTO JobNotes (jnjbID, jnText) VALUES (1, 'a'), (1, 'b')");
 
 			Import(target, ExportSampleJob(source));
 
-			Assert.Equal("1", Query(target, "SELECT jbID FROM Jobs WHERE jbName = 'Sample Job'"));
+			Assert.Equal("2", Query(target, "SELECT jbID FROM Jobs WHERE jbName = 'Sample Job'"));
 			AssertSameLinks(source, target, s_linkQueries);
 			// the tolerances use two attributes, which the target lacked: each is added once
 			Assert.Equal("2", Query(target, "SELECT COUNT(*) FROM Attributes"));
@@ -120,6 +122,10 @@ namespace AlraLio.DataTransfer.Tests
 			string target = StartDatabase(false);
 			ImportExportFile file = ExportSampleJob(source);
 			MakeOldLayout(file.WorkingDataSet);
+			// a value beyond the column's resolution drops its own row and no later one
+			DataTable averages = file.WorkingDataSet.Tables["ZoneAverages"];
+			averages.Rows.InsertAt(averages.NewRow(), 0);
+			averages.Rows[0].ItemArray = new object[] { averages.Rows[1]["zazoID"], averages.Rows[1]["zacoID"], 1, 100000.0 };
 
 			Import(target, file);
 
