@@ -282,11 +282,11 @@ namespace AlraLio.DataTransfer
 			}
 		}
 
-		private void tc_ProgressChanged(ProgressChangedArgs des)
+		private void tc_ProgressChanged(ProgressChangedArgs args)
 		{
 			if (ProgressChanged != null)
 			{
-				ProgressChanged(des);
+				ProgressChanged(args);
 			}
 		}
 		
@@ -397,9 +397,9 @@ namespace AlraLio.DataTransfer
 
 				oldKey = (int)row["psspjID"];
 				// use the other function methods of the keysync object to translate the key.
-				int assystemKey = sync.GetKey(p, oldKey, "pjID");
+				int newProjectKey = sync.GetKey(p, oldKey, "pjID");
 				// update the value.
-				row["psspjID"] = assystemKey;
+				row["psspjID"] = newProjectKey;
 			}
 
 			// update the ProjectSheetSides table with the key references
@@ -650,14 +650,14 @@ namespace AlraLio.DataTransfer
 
 			// This takes the first column as the project key. It is read after the Projects
 			// update, so it holds the stored key.
-			int assyystemKey = (int)m_WorkingDataSet.Tables["Projects"].Rows[0][0];
+			int projectKey = (int)m_WorkingDataSet.Tables["Projects"].Rows[0][0];
 	
 			foreach (DataRow row in m_WorkingDataSet.Tables["ProjectNotes"].Rows)
 			{
 				// our notes table "supports" multiple projects, but in this case we know
 				// there is only one project (sheet) record.  so we should update all the
 				// existing note rows (1 or more) with the new project key.
-				row["pnpjID"] = assyystemKey;
+				row["pnpjID"] = projectKey;
 			}
 			// the calling method does the full or partial table update
 		}
@@ -732,9 +732,7 @@ namespace AlraLio.DataTransfer
 			// table index numbers don't change
 			int zo = m_WorkingDataSet.Tables.IndexOf("Zones");
 			int pch = m_WorkingDataSet.Tables.IndexOf("Patches");
-			// This index is for ColorData even though the name suggests SheetSides; it maps
-			// mpchcodID.
-			int ss = m_WorkingDataSet.Tables.IndexOf("ColorData");
+			int cd = m_WorkingDataSet.Tables.IndexOf("ColorData");
 
 			foreach (DataRow row in m_WorkingDataSet.Tables["MeasuredPatches"].Rows)
 			{
@@ -768,7 +766,7 @@ namespace AlraLio.DataTransfer
 				// end NetSDK code
 
 				oldKey = (int)row["mpchcodID"];
-				int newMpchCodKey = sync.GetKey(ss, oldKey, "codID");
+				int newMpchCodKey = sync.GetKey(cd, oldKey, "codID");
 				row["mpchcodID"] = newMpchCodKey;
 			}
 
@@ -799,10 +797,10 @@ namespace AlraLio.DataTransfer
 				// of an existing row in another data set.  we use this value to 1)update column values whose values
 				// need to "point" to a new row, and 2) update any table records that refer to the current (changed)
 				// row as a reference, thus ensuring integrity of the data we've imported.
-				int newZoKey = sync.GetKey(sh, oldKey, "shID");
+				int newShKey = sync.GetKey(sh, oldKey, "shID");
 
 				// update the value.
-				row["zoshID"] = newZoKey;
+				row["zoshID"] = newShKey;
 			}
 
 			m_transfer.DAZones.Update(m_WorkingDataSet);
@@ -827,7 +825,7 @@ namespace AlraLio.DataTransfer
 			int ss = m_WorkingDataSet.Tables.IndexOf("SheetSides");
 			int co = m_WorkingDataSet.Tables.IndexOf("Colors");
 
-			bool hasIsSelectedFormakeOK = this.CheckHasIsSelectedForMakeOKColumn();
+			bool hasIsSelectedForMakeOK = this.CheckHasIsSelectedForMakeOKColumn();
 
 			foreach (DataRow row in m_WorkingDataSet.Tables["InkWells"].Rows)
 			{
@@ -839,17 +837,17 @@ namespace AlraLio.DataTransfer
 				// of an existing row in another data set.  we use this value to 1)update column values whose values
 				// need to "point" to a new row, and 2) update any table records that refer to the current (changed)
 				// row as a reference, thus ensuring integrity of the data we've imported.
-				int newSspKey = sync.GetKey(ss, oldKey, "ssID");
+				int newSsKey = sync.GetKey(ss, oldKey, "ssID");
 
 				// update the value.
-				row["iwssID"] = newSspKey;
+				row["iwssID"] = newSsKey;
 
 				// NEW: update is selected for make ok value
-				if (!hasIsSelectedFormakeOK)
+				if (!hasIsSelectedForMakeOK)
 				{
 					// Only files without the column get a derived value: true when the side has an
 					// OK sheet and the well has a color. Values already in the file are kept.
-					this.SetIsSelectedForMakeOKFromSheetSide(newSspKey, row);
+					this.SetIsSelectedForMakeOKFromSheetSide(newSsKey, row);
 				}
 
 				if (!Convert.IsDBNull(row["iwcoID"]))
@@ -891,10 +889,10 @@ namespace AlraLio.DataTransfer
 					// of an existing row in another data set.  we use this value to 1)update column values whose values
 					// need to "point" to a new row, and 2) update any table records that refer to the current (changed)
 					// row as a reference, thus ensuring integrity of the data we've imported.
-					int newSspKey = sync.GetKey(ss, oldKey, "ssID");
+					int newSsKey = sync.GetKey(ss, oldKey, "ssID");
 
 					// update the value.
-					row["iwksiwssID"] = newSspKey;
+					row["iwksiwssID"] = newSsKey;
 				}
 
 				m_transfer.DAInkWellKeysOffStatus.Update(m_WorkingDataSet);
@@ -1160,8 +1158,8 @@ namespace AlraLio.DataTransfer
 			DataTable codTable = m_WorkingDataSet.Tables[iColorDataTableIndex];
 			if (codTable.Columns.Contains("csdID"))
 			{
-				int dataSpectralDataTableIndex = m_WorkingDataSet.Tables.IndexOf("ColorSpectralData");
-				DataTable dataSpectralDataTable = m_WorkingDataSet.Tables[dataSpectralDataTableIndex];
+				int colorSpectralDataTableIndex = m_WorkingDataSet.Tables.IndexOf("ColorSpectralData");
+				DataTable colorSpectralDataTable = m_WorkingDataSet.Tables[colorSpectralDataTableIndex];
 				// The polarized and D65 ids are handled only when csdPolID is present. Both are
 				// then assumed to exist together, since both are removed below.
 				bool hasPolarized = codTable.Columns.Contains("csdPolID");
@@ -1174,14 +1172,14 @@ namespace AlraLio.DataTransfer
 				{
 					// all colorData rows should have a spectral, but even if the column allowed DBNull - which it won't
 					// just skip the UPDATE
-					this.UpdateSpectralToDataID(codRow, dataSpectralDataTable, "csdID", 0);
+					this.UpdateSpectralToDataID(codRow, colorSpectralDataTable, "csdID", 0);
 
 					if (hasPolarized)
 					{
 						// Each spectral row gets a type from the column it came from: 0 for csdID,
 						// 2 for csdPolID and 1 for csdD65ID.
-						this.UpdateSpectralToDataID(codRow, dataSpectralDataTable, "csdPolID", 2);
-						this.UpdateSpectralToDataID(codRow, dataSpectralDataTable, "csdD65ID", 1);
+						this.UpdateSpectralToDataID(codRow, colorSpectralDataTable, "csdPolID", 2);
+						this.UpdateSpectralToDataID(codRow, colorSpectralDataTable, "csdD65ID", 1);
 					}
 				}
 
@@ -1231,8 +1229,8 @@ namespace AlraLio.DataTransfer
 		{
 			if (m_WorkingDataSet.Tables[tableName].Columns[colName] == null)
 			{
-				DataColumn newScreenPctColumn = new DataColumn(colName, type);
-				m_WorkingDataSet.Tables[tableName].Columns.Add(newScreenPctColumn);
+				DataColumn newColumn = new DataColumn(colName, type);
+				m_WorkingDataSet.Tables[tableName].Columns.Add(newColumn);
 			}
 		}
 
@@ -1259,11 +1257,9 @@ namespace AlraLio.DataTransfer
 			// Update the key reference to the current profiling targets
 			if (this.m_WorkingDataSet.Tables.Contains("CurrentProfilingSpotColors"))
 			{
-				int targetsIndex = this.m_WorkingDataSet.Tables.IndexOf("CurrentProfilingSpotColors");
-				DataTable spotColorsTable = this.m_WorkingDataSet.Tables[targetsIndex];
-				// The variable names are swapped: targetsIndex points at the spot colors, and
-				// spotColorsIndex at the targets table used for key lookup.
-				int spotColorsIndex = this.m_WorkingDataSet.Tables.IndexOf("CurrentProfilingTargets");
+				int spotColorsIndex = this.m_WorkingDataSet.Tables.IndexOf("CurrentProfilingSpotColors");
+				DataTable spotColorsTable = this.m_WorkingDataSet.Tables[spotColorsIndex];
+				int targetsIndex = this.m_WorkingDataSet.Tables.IndexOf("CurrentProfilingTargets");
 
 				foreach (DataRow row in spotColorsTable.Rows)
 				{
@@ -1272,7 +1268,7 @@ namespace AlraLio.DataTransfer
 						if (row["pfclTargetFID"] != System.DBNull.Value)
 						{
 							int oldProfTargetKey = (int)row["pfclTargetFID"];
-							row["pfclTargetFID"] = sync.GetKey(spotColorsIndex, oldProfTargetKey, "pftgID");
+							row["pfclTargetFID"] = sync.GetKey(targetsIndex, oldProfTargetKey, "pftgID");
 						}
 					}
 					catch (InvalidCastException)
@@ -1300,7 +1296,7 @@ namespace AlraLio.DataTransfer
 				throw new System.ApplicationException("Expecting only 1 project row");
 			}
 
-			int assyystemKey = (int)this.m_WorkingDataSet.Tables["Projects"].Rows[0][0];
+			int projectKey = (int)this.m_WorkingDataSet.Tables["Projects"].Rows[0][0];
 
 			// These profiling tables appear only in newer files, so each one is processed only
 			// when it is present.
@@ -1311,7 +1307,7 @@ namespace AlraLio.DataTransfer
 					// our notes table "supports" multiple projects, but in this case we know
 					// there is only one project (sheet) record.  so we should update all the
 					// existing note rows (1 or more) with the new project key.
-					row["pfevProjectFID"] = assyystemKey;
+					row["pfevProjectFID"] = projectKey;
 				}
 
 				// Update CurrentProfilingEnvironment
@@ -1326,7 +1322,7 @@ namespace AlraLio.DataTransfer
 					// our notes table "supports" multiple projects, but in this case we know
 					// there is only one project (sheet) record.  so we should update all the
 					// existing note rows (1 or more) with the new project key.
-					row["pfopProjectFID"] = assyystemKey;
+					row["pfopProjectFID"] = projectKey;
 				}
 
 				// Update CurrentProfilingOptions
@@ -1369,12 +1365,12 @@ namespace AlraLio.DataTransfer
 			return (EAttributeType)rows[0]["attType"];
 		}
 
-		private int GetAttributeKey(int saattID)
+		private int GetAttributeKey(int attID)
 		{
 			// our local table has to have the same attribute entry as their system (though not safe)
 			DataSet sourceSet = m_keySync.UnmodifiedDataSet;
 
-			DataRow[] rows = sourceSet.Tables["Attributes"].Select(string.Format("attID = {0}", saattID));
+			DataRow[] rows = sourceSet.Tables["Attributes"].Select(string.Format("attID = {0}", attID));
 			int attType = (int)rows[0]["attType"];
 			int attStatus = (int)rows[0]["attStatus"];
 
