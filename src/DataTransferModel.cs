@@ -123,8 +123,7 @@ namespace AlraLio.DataTransfer
 					SqlTransaction tran = tc.BeginTransaction();
 					try
 					{
-						string progressMessage = ResourceBundleDataTransfer.Instance.GetString("Importing");
-						OnProgressChange(10, progressMessage);
+						OnProgressChange(10, ResourceBundleDataTransfer.Instance.GetString("Importing"));
 
 						// This check runs inside the transaction, and nothing has been written
 						// yet; a duplicate throws and rolls back an empty transaction.
@@ -223,7 +222,7 @@ namespace AlraLio.DataTransfer
 						UpdateProfilingTargetTablesReferencingProj();
 
 						// 99 %
-						OnProgressChange((float)99.0, ResourceBundleDataTransfer.Instance.GetString("Saving"));
+						OnProgressChange(99, ResourceBundleDataTransfer.Instance.GetString("Saving"));
 						// Every step's writes go through this transaction and stay pending until
 						// this commit.
 						tran.Commit();
@@ -692,8 +691,7 @@ namespace AlraLio.DataTransfer
 					// remapped.
 					if (oldProfTargetKey != -1)
 					{
-						int newProfTargetKey = (int)row["pjProfilingTargetID"];
-						row["pjProfilingTargetID"] = sync.GetKey(profTargetIndex, newProfTargetKey, "pftgID");
+						row["pjProfilingTargetID"] = sync.GetKey(profTargetIndex, oldProfTargetKey, "pftgID");
 					}
 				}
 				else
@@ -1072,8 +1070,6 @@ namespace AlraLio.DataTransfer
 			m_transfer.DAColors.SelectCommand.Parameters[0].Value = jobKey;
 			m_transfer.DAColors.Fill(m_WorkingDataSet);
 
-			int newCoID = m_WorkingDataSet.Tables.IndexOf("Colors");
-
 			foreach (DataRow row in m_WorkingDataSet.Tables["Colors"].Rows)
 			{
 				try
@@ -1082,7 +1078,7 @@ namespace AlraLio.DataTransfer
 					// skips such rows, so only linked colors are remapped. The same holds for
 					// coID2 and coID3 below.
 					int oldCoKey1 = (int)row["coID1"];
-					int newCoKey1 = m_keySync.GetKey(newCoID, oldCoKey1, "coID");
+					int newCoKey1 = m_keySync.GetKey(co, oldCoKey1, "coID");
 					row["coID1"] = newCoKey1;
 				}
 				catch (InvalidCastException)
@@ -1092,7 +1088,7 @@ namespace AlraLio.DataTransfer
 				try
 				{
 					int oldCoKey2 = (int)row["coID2"];
-					int newCoKey2 = m_keySync.GetKey(newCoID, oldCoKey2, "coID");
+					int newCoKey2 = m_keySync.GetKey(co, oldCoKey2, "coID");
 
 					row["coID2"] = newCoKey2;
 				}
@@ -1103,7 +1099,7 @@ namespace AlraLio.DataTransfer
 				try
 				{
 					int oldCoKey3 = (int)row["coID3"];
-					int newCoKey3 = m_keySync.GetKey(newCoID, oldCoKey3, "coID");
+					int newCoKey3 = m_keySync.GetKey(co, oldCoKey3, "coID");
 
 					row["coID3"] = newCoKey3;
 				}
@@ -1204,7 +1200,7 @@ namespace AlraLio.DataTransfer
 			{
 				DataRow colSpecRow = this.FindSpectralRowByID(colorSpectralDataTable, Convert.ToInt32(row[spectralIdColumnName]));
 				colSpecRow["csdcodID"] = row["codID"];
-				colSpecRow["csdType"] = (int)csdTypeToSet;
+				colSpecRow["csdType"] = csdTypeToSet;
 			}
 		}
 
