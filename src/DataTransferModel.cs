@@ -747,7 +747,6 @@ namespace AlraLio.DataTransfer
 				// update the value.
 				row["mpchZoID"] = newZoKey;
 
-				// begin NetSDK code
 				// The key column can be Int32 or Int64. Detect the data type
 				// and call the matching overload of GetKey().
 				if (row["mpchpchID"].GetType() == typeof(Int32))
@@ -761,7 +760,6 @@ namespace AlraLio.DataTransfer
 					long oldLongKey = (long)row["mpchpchID"];
 					row["mpchpchID"] = sync.GetKey(pch, oldLongKey, "pchID");
 				}
-				// end NetSDK code
 
 				oldKey = (int)row["mpchcodID"];
 				int newMpchCodKey = sync.GetKey(cd, oldKey, "codID");
@@ -781,9 +779,7 @@ namespace AlraLio.DataTransfer
 			// the loop
 			KeySync sync = m_keySync;
 
-			// begin NetSDK code
 			int sh = m_WorkingDataSet.Tables.IndexOf("Sheets");
-			// end NetSDK code
 
 			foreach (DataRow row in m_WorkingDataSet.Tables["Zones"].Rows)
 			{
@@ -840,7 +836,7 @@ namespace AlraLio.DataTransfer
 				// update the value.
 				row["iwssID"] = newSsKey;
 
-				// NEW: update is selected for make ok value
+				// update is selected for make ok value
 				if (!hasIsSelectedForMakeOK)
 				{
 					// Only files without the column get a derived value: true when the side has an
@@ -1042,7 +1038,7 @@ namespace AlraLio.DataTransfer
 			{
 				try
 				{
-					// NEW: Updates based on the new job key does not need to happen in the following foreach loop
+					// Updates based on the new job key does not need to happen in the following foreach loop
 					// because the job key will always be updated with the job table.
 					row["cojbID"] = jobKey;
 
